@@ -19,7 +19,7 @@ namespace Spectra_Viewer.Views {
                     str,
                     ButtonEnum.Ok,
                     MsBox.Avalonia.Enums.Icon.None,
-                    WindowStartupLocation.CenterScreen)
+                    windowStartupLocation: WindowStartupLocation.CenterScreen)
                 .ShowAsync();
         }
 
@@ -29,7 +29,7 @@ namespace Spectra_Viewer.Views {
                         str,
                         ButtonEnum.Ok,
                         MsBox.Avalonia.Enums.Icon.None,
-                        WindowStartupLocation.CenterScreen)
+                        windowStartupLocation: WindowStartupLocation.CenterScreen)
                 .ShowAsync();
         }
 
@@ -43,7 +43,7 @@ namespace Spectra_Viewer.Views {
                         str,
                         btn,
                         MsBox.Avalonia.Enums.Icon.None,
-                        WindowStartupLocation.CenterScreen);
+                        windowStartupLocation: WindowStartupLocation.CenterScreen);
 
         }
     }

@@ -31,7 +31,7 @@ namespace Spectra_Viewer.Views
         public float[,] Coefficients;
         public String const_name = "";
 
-        public Int32[] Derivatives = new Int32[3];
+        public Int32[] Derivatives = new Int32[4];
         public double[] meanctr = new double[1];
 
 
@@ -388,6 +388,7 @@ namespace Spectra_Viewer.Views
                 Derivatives[2] = (byte1[0] - 1) / 2;
             }
             reader.Read(byte1, 0, 1);
+            Derivatives[3] = byte1[0];
             reader.Seek(block_plsfact[5, 0] + 502, SeekOrigin.Begin);
             reader.Read(byte2, 0, 2);
             FactorCount = BitConverter.ToInt16(byte2, 0);

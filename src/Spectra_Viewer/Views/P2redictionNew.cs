@@ -197,8 +197,8 @@ namespace Spectra_Viewer.Views
                     }
                     wave = spc.PointCount - preskip - postskip;
 
-                    spc.StartWavelength = sw[s];
-                    spc.EndWavelength = ew[s];
+                    spc.StartWavelength = sw[nc - 1];
+                    spc.EndWavelength = ew[nc - 1];
 
                 }
                 else
@@ -217,7 +217,7 @@ namespace Spectra_Viewer.Views
                     // The correction runs only when the spectrum, equation and standard ranges
                     // agree within 0.01. A standard start or end of zero counts as unset and
                     // matches any range.
-                    if (Math.Abs(spc.StartWavelength - sw[s]) < 0.01 && (Math.Abs(spc.StartWavelength - sws) < 0.01 || sws < 0.001) && Math.Abs(spc.EndWavelength - ew[s]) < 0.01 && (Math.Abs(spc.EndWavelength - ews) < 0.01 || ews < 0.001))
+                    if (Math.Abs(spc.StartWavelength - sw[nc - 1]) < 0.01 && (Math.Abs(spc.StartWavelength - sws) < 0.01 || sws < 0.001) && Math.Abs(spc.EndWavelength - ew[nc - 1]) < 0.01 && (Math.Abs(spc.EndWavelength - ews) < 0.01 || ews < 0.001))
                     {
 
 
@@ -330,10 +330,10 @@ namespace Spectra_Viewer.Views
                 }
 
                 //  for each constituent
+                erg = new float[nc];
                 for (int c = 0; c < nc; c++)
                 {
 
-                    erg = new float[fact[c]];
                     float sum = 0; ;
                     l_erg[s][c] = new float[fact[c]];
                     l_H[s][c] = new float[fact[c]];
@@ -470,6 +470,7 @@ namespace Spectra_Viewer.Views
                         l_Neighbor[s][c][f] = neighbor;
                         if (f == fact[c] - 1)
                         {
+                            erg[c] = sum;
                         }
                     }
                 }

@@ -1430,6 +1430,7 @@ namespace Spectra_Viewer.Views
             l_samplename = new string[1];
             l_samplename[0] = samplename;
             SampleCount = 1;
+            WavelengthStep = ((EndWavelength - StartWavelength) / (PointCount - 1));
             sr.Close();
             return 0;
         }
@@ -1851,7 +1852,7 @@ namespace Spectra_Viewer.Views
             for (int i = 97; i < 130; i++)
                 fswrite.Write((char)0);
             fswrite.Write("LORVAREN M5".ToCharArray());
-            for (int i = 136; i < 151; i++)
+            for (int i = 141; i < 151; i++)
                 fswrite.Write((char)0);
             fswrite.Write(SpectrumName.Substring(0, Math.Min(SpectrumName.Length, 8)).ToCharArray());
             for (int i = SpectrumName.Length; i < 8; i++)

@@ -1,6 +1,8 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
+using Avalonia.Threading;
+using Spectra_Viewer.Views;
 
 namespace Spectra_Viewer;
 
@@ -16,6 +18,12 @@ public partial class App : Application
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
             desktop.MainWindow = new MainWindow();
+            // Errors that the readers throw reach the user in a message box.
+            Dispatcher.UIThread.UnhandledException += (sender, e) =>
+            {
+                MessageBox.Show(e.Exception.Message);
+                e.Handled = true;
+            };
         }
 
         base.OnFrameworkInitializationCompleted();

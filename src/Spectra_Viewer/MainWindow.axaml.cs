@@ -6,7 +6,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
-using Avalonia.Threading;
 using OxyPlot;
 using OxyPlot.Series;
 using OxyPlot.SkiaSharp;
@@ -38,11 +37,6 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        Dispatcher.UIThread.UnhandledException += (sender, e) =>
-        {
-            MessageBox.Show(e.Exception.Message);
-            e.Handled = true;
-        };
     }
 
     async void OpenSpectra_Click(object? sender, RoutedEventArgs e)
@@ -217,6 +211,7 @@ public partial class MainWindow : Window
     public int OpenEquations(List<string> files)
     {
         equationFiles = files;
+        if (spectra != null) ShowSpectra();
         int rc = Predict();
         if (rc < 0) equationFiles = new List<string>();
         return rc;

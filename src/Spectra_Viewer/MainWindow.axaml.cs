@@ -224,6 +224,8 @@ public partial class MainWindow : Window
     int Predict()
     {
         if (equationFiles.Count == 0) return 0;
+        predictionOld = null;
+        predictionNew = null;
         float start = spectra?.StartWavelength ?? 0;
         float end = spectra?.EndWavelength ?? 0;
         int rc = equationFiles.Any(f => Path.GetExtension(f).ToLower() == ".cal") ? PredictGrams() : PredictIsi();
@@ -266,7 +268,6 @@ public partial class MainWindow : Window
             return code;
         }
         predictionOld = p;
-        predictionNew = null;
 
         string text = "\nPredictions (ISI equation)\n";
         for (int j = 0; j < spectra.SampleCount; j++)
@@ -367,7 +368,6 @@ public partial class MainWindow : Window
             return code;
         }
         predictionNew = p;
-        predictionOld = null;
 
         string text = "\nPredictions (GRAMS) per factor count\n";
         for (int s = 0; s < spectra.SampleCount; s++)

@@ -169,8 +169,8 @@ public class PredictionOldTests
     {
         float[] offsets = Enumerable.Range(0, 12).Select(i => 0.01f * i).ToArray();
         Eqa eq = new Eqa("Protein", 1, [2, 7], [4, 5]);
-        MainWindow window = Open("INSTR002");
-        Assert.Equal(0, window.OpenEquations([StdFile("LABMETH1", offsets), EqaFile("LABMETH1", 1102, eq)]));
+        MainWindow window = Open("N2");
+        Assert.Equal(0, window.OpenEquations([StdFile("M5", offsets), EqaFile("M5", 1102, eq)]));
         float[] x = Model(0).Select((v, k) => v + offsets[k + 1]).ToArray();
         Assert.Equal(Expected(eq, x), window.predictionOld!.LibraryPredictions[0, 0], 4);
     }
@@ -182,7 +182,7 @@ public class PredictionOldTests
         MainWindow window = Open("INSTR002");
         Assert.Equal(-11, window.OpenEquations([EqaFile("LABMETH1", 1102, eq)]));
         Assert.Contains("error -11, a standardisation is needed", TestApp.Messages());
-        Assert.Equal(-12, window.OpenEquations([StdFile("OTHERMET", new float[12]), EqaFile("LABMETH1", 1102, eq)]));
+        Assert.Equal(-12, window.OpenEquations([StdFile("M7", new float[12]), EqaFile("LABMETH1", 1102, eq)]));
         Assert.Contains("error -12, the standardisation is for another method", TestApp.Messages());
         Assert.Equal(-2, window.OpenEquations([EqaFile("INSTR002", 1090, eq)]));
         Assert.Contains("error -2, the spectra do not cover", TestApp.Messages());

@@ -743,6 +743,7 @@ namespace Spectra_Viewer.Views
 
             fs.Read(bytearray8, 0, 8);
             mns = System.Text.Encoding.Default.GetString(bytearray8);
+            if (mns.IndexOf('\0') > 0) mns = mns.Substring(0, mns.IndexOf('\0'));
 
             fs.Seek(416, SeekOrigin.Begin);
             fs.Read(bytearray2, 0, 2);

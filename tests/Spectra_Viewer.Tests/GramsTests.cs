@@ -15,13 +15,13 @@ public class GramsTests
     /// are then put in, and the file ends with zero padding.
     /// </summary>
     static string CalFile(double[] meanctr, double meany, double[,] loadings, double[,] weights, double[] q,
-        byte[]? derivative = null, int models = 1)
+        byte[]? derivative = null, int models = 1, int dataInfo = 100)
     {
         int w = meanctr.Length, f = q.Length;
         int pos15 = Align(3008 + 32 + 8 * w), pos11 = Align(pos15 + 140);
         Bytes copy = new Bytes(Align(pos11 + 32 + 16 * f * w) + 256)
             .I16(64, models)
-            .I32(2048, 100).F64(2398, 1102, 1102 + 2 * (w - 1))
+            .I32(2048, dataInfo).F64(2398, 1102, 1102 + 2 * (w - 1))
             .I32(2432, 101).I32(2436, 1).Text(2456, "Protein")
             .I32(2496, 102).I32(2500, 5).I16(2496 + 272, 25).I16(2496 + 502, f)
             .I32(3008, 104).I32(3012, 9).I32(3008 + 16, w).F64(3008 + 24, meanctr).F64(3008 + 24 + 8 * w, meany)
@@ -31,7 +31,7 @@ public class GramsTests
         for (int k = 0; k < f; k++)
             for (int i = 0; i < w; i++) copy.F64(pos11 + 32 + 8 * (k * w + i), loadings[k, i]).F64(pos11 + 32 + 8 * ((f + k) * w + i), weights[k, i]);
 
-        byte[] dir1 = Directory(("DATAINFO", 100), ("CNAME", 101), ("EXPINFO", 102), ("BANDS", 103));
+        byte[] dir1 = Directory(("DATAINFO", dataInfo), ("CNAME", 101), ("EXPINFO", 102), ("BANDS", 103));
         byte[] dir2 = Directory(("MEANCNTR", 104), ("PLSFACT", 105), ("PLSCAL", 106));
         Bytes file = new Bytes(copy.Data.Length + 1024);
         file.Data = copy.Data[..2048].Concat(dir1).Concat(copy.Data[2048..3072]).Concat(dir2).Concat(copy.Data[3072..]).ToArray();
@@ -108,6 +108,12 @@ public class GramsTests
         Assert.Equal(-1, window.OpenEquations([CalFile(MeanSpectrum, 12, Loadings, Weights, Q, models: 2)]));
         Assert.Contains("more than one model", TestApp.Messages());
         Assert.Null(window.predictionNew);
+
+        // A data info array that runs into the next block header is refused, and its copy goes.
+        string split = CalFile(MeanSpectrum, 12, Loadings, Weights, Q, dataInfo: 600);
+        Assert.Equal(-1, window.OpenEquations([split]));
+        Assert.Contains("splitted block 0", TestApp.Messages());
+        Assert.False(File.Exists(split + ".res"));
     }
 
     [AvaloniaFact]

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Avalonia.Controls;
@@ -25,7 +26,7 @@ public class OpenSpectraTests
         for (int j = 0; j < values.Length; j++)
         {
             int cp = 896 + j * record;
-            b.Text(cp, "S" + (j + 1)).Text(cp + 29, "id" + (j + 1)).F32(cp + 256, values[j]).F32(cp + record - 128, 10 + j);
+            b.Text(cp, "S" + (j + 1)).Text(cp + 29, "id" + (j + 1)).I32(cp + 214, 1000 + j).F32(cp + 256, values[j]).F32(cp + record - 128, 10 + j);
         }
         return b.Save(name);
     }
@@ -64,7 +65,7 @@ public class OpenSpectraTests
         int points = 4, record = 32 + 4 * points;
         Bytes b = new Bytes(512 + 2 * record + 64)
             .Text(0, "\x04K").I16(4, points).F64(8, 1100, 1106).I16(24, 2).Text(88, "SPC test file")
-            .I32(248, 512 + 2 * record).Text(512 + 2 * record, "\r\nSERIALNO =Wheat\r\n  ");
+            .I32(248, 512 + 2 * record).Text(512 + 2 * record, "\r\nSERIALNO =Wheat\r\nAVERAGE=32\r\nINTEGTIME=100\r\n  ");
         b.Data[3] = 0x80;
         for (int j = 0; j < 2; j++)
         {
@@ -75,6 +76,8 @@ public class OpenSpectraTests
         AssertPlot(window, 1100, 2, Values);
         Assert.Contains("Wheat", InfoText(window));
         Assert.Contains("SPC test file", InfoText(window));
+        Assert.Equal("32", window.spectra!.ave);
+        Assert.Equal("100", window.spectra.intTime);
     }
 
     [AvaloniaFact]
@@ -117,6 +120,14 @@ public class OpenSpectraTests
         Assert.Equal(["Sample1", "Sample2"], window.spectra!.l_samplename);
         Assert.Equal(13, window.spectra.LabelMatrix[1, 0]);
         Assert.Contains("SVF test file", InfoText(window));
+
+        // A Unicode file keeps each sample's measurement time to the second.
+        DateTime measured = new DateTime(2026, 12, 1, 10, 31, 17);
+        Bytes u = new Bytes(0x1400 + 1024).Text(0, "U").I16(6, 1).I16(0x2d2, 1).I32(0x2d4, 4).F32(0x2d8, 1100, 2, 1106)
+            .F64(0x1400 + 448, measured.ToOADate()).F32(0x1400 + 896, Values[0]);
+        MainWindow unicode = Open(u.Save("unicode.svf"));
+        AssertPlot(unicode, 1100, 2, [Values[0]]);
+        Assert.Equal(measured, unicode.spectra!.l_datetimes[0]);
     }
 
     [AvaloniaFact]
@@ -142,6 +153,14 @@ public class OpenSpectraTests
         MainWindow window = Open(file);
         AssertPlot(window, 1100, 2, Values);
         Assert.Equal(["A", "B"], window.spectra!.l_samplename);
+
+        // A reader that failed once reads the next file.
+        string bad = Bytes.TempFile("bad.xml");
+        File.WriteAllText(bad, "<Serie><StartWavelength>");
+        Views.Alligator2 reader = new Views.Alligator2();
+        Assert.Equal(-1, reader.readspectra(bad));
+        Assert.Equal(0, reader.readspectra(file));
+        Assert.Equal(["A", "B"], reader.serie.SampleNames);
     }
 
     [AvaloniaFact]

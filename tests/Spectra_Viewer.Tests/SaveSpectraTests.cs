@@ -44,6 +44,8 @@ public class SaveSpectraTests
         MainWindow back = Open(file);
         AssertSpectra(back, Values);
         Assert.Equal(["S1", "S2"], back.spectra!.l_samplename);
+        Assert.Equal(["id1", "id2"], back.spectra.l_sampleid);
+        Assert.Equal([1000L, 1001L], back.spectra.ll_dates);
         Assert.Equal("M5", back.spectra.MethodName);
         Assert.Equal("NIRS", back.spectra.SpectrumName);
         Assert.Equal(2, back.spectra.WavelengthStep);

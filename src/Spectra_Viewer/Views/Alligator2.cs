@@ -33,7 +33,7 @@ namespace Spectra_Viewer.Views
             if (!File.Exists(filename)) { return -1; }
             try
             {
-                serie = (Serie)DeSerializeObject(filename, serie);
+                serie = (Serie)DeSerializeObject(filename, new Serie());
 
             }
             catch (Exception exception)
@@ -51,7 +51,7 @@ namespace Spectra_Viewer.Views
                 // failure, including a null obj or malformed XML, returns null instead of
                 // throwing.
                 XmlSerializer serializer = new XmlSerializer(obj.GetType());
-                FileStream reader = new FileStream(filename, FileMode.Open);
+                using FileStream reader = new FileStream(filename, FileMode.Open, FileAccess.Read);
                 obj = (object)serializer.Deserialize(reader);
                 reader.Close();
                 return obj;

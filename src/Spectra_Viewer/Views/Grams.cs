@@ -58,7 +58,7 @@ namespace Spectra_Viewer.Views
             FileStream reader = null;
             try
             {
-                reader = new FileStream(filename, FileMode.Open);
+                reader = new FileStream(filename, FileMode.Open, FileAccess.Read);
             }
             catch (Exception ex)
             {
@@ -87,6 +87,7 @@ namespace Spectra_Viewer.Views
             {
                 MessageBox.Show("CAL files with more than one model are not supported yet.");
                 MessageBox.Show("CAL files with more than one model are not supported yet.");
+                reader.Close();
                 return -1;
             }
             while (reader.Position < reader.Length)
@@ -221,6 +222,8 @@ namespace Spectra_Viewer.Views
             resfile.Close();
 
             reader = new FileStream(filename + ".res", FileMode.Open);
+            try
+            {
             // From here all offsets, including block_plsfact, are positions in the .res copy.
             // block_Header column 0 stays in original-file positions.
             n = 2048;
@@ -312,7 +315,7 @@ namespace Spectra_Viewer.Views
                 {
                     MessageBox.Show("splitted block 0 'Data info' not supported yet.");
                     MessageBox.Show("splitted block 0 'Data info' not supported yet.");
-                    return -1;
+                    return CloseAndFail(reader, filename);
                 }
             }
 
@@ -577,6 +580,13 @@ namespace Spectra_Viewer.Views
                     File.Delete(filename + ".res");
                 }
                 return 0;
+            }
+            catch
+            {
+                // A read or a model product that throws closes and removes the copy as well.
+                CloseAndFail(reader, filename);
+                throw;
+            }
         }
 
 

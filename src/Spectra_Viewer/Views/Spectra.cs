@@ -87,7 +87,7 @@ namespace Spectra_Viewer.Views
             // Error return values:
             // -1 = Not Found or no SPC file
             if (!File.Exists(filename) ) return -1;
-            FileStream fs = new FileStream(filename, FileMode.Open);
+            FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             byte[] tt4b = new byte[8];
             byte[] tt1b = new byte[1];
             byte[] tt2b = new byte[2];
@@ -205,18 +205,18 @@ namespace Spectra_Viewer.Views
                             SpectrumName = et.Substring(10);
                         }
                     }
-                    else if (et.Length > 7)
+                    if (et.Length > 7)
                     {
                         if (et.Substring(0, 7) == "AVERAGE")
                         {
                             if (et.Substring(7, 1) == "=")
-                                ave = et.Substring(7);
+                                ave = et.Substring(8);
                             else if (et.Substring(0, 9) == "AVERAGE_N")
                                 aveN = et.Substring(11);
                         }
 
                     }
-                    else if (et.Length > 9)
+                    if (et.Length > 9)
                     {
                         if (et.Substring(0, 9) == "INTEGTIME")
                         {
@@ -272,7 +272,7 @@ namespace Spectra_Viewer.Views
             // -1 = Not Found or no SPC file
             // -2 = incompatible SPC file
             if (!File.Exists(filename) ) return -1;
-            FileStream fs = new FileStream(filename, FileMode.Open);
+            FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             byte[] tt1b = new byte[1];
             byte[] tt2b = new byte[2];
             byte[] tt3b = new byte[4];
@@ -454,7 +454,7 @@ namespace Spectra_Viewer.Views
         {
             if (!File.Exists(filename))
                 return -1;
-            FileStream fs = new FileStream(filename, FileMode.Open);
+            FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             fs.Seek(0, SeekOrigin.Begin);
             byte[] tt1b = new byte[1];
             byte[] tt2b = new byte[2];
@@ -468,7 +468,7 @@ namespace Spectra_Viewer.Views
             //
             // Read Normal Fixed ISI Header
             //
-            fs.Read(tt2b, 0, 0);
+            fs.Read(tt2b, 0, 2);
             if (tt2b[0] > 2)
             {
                 fs.Close();
@@ -636,7 +636,7 @@ namespace Spectra_Viewer.Views
 
             if (!File.Exists(filename))
                 return -1;
-            FileStream fs = new FileStream(filename, FileMode.Open);
+            FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             fs.Seek(0, SeekOrigin.Begin);
             byte[] tt1b = new byte[1];
             byte[] tt2b = new byte[2];
@@ -677,7 +677,7 @@ namespace Spectra_Viewer.Views
             fs.Seek(12, SeekOrigin.Begin);
             fs.Read(tt2b, 0, 2);
             fs.Seek(18, SeekOrigin.Begin);
-            fs.Read(tt4b70, 0, 8);
+            fs.Read(tt4b70, 0, 70);
             fileid = System.Text.Encoding.Default.GetString(tt4b70);
             if (fileid.IndexOf('\0') > -1) fileid = fileid.Substring(0, fileid.IndexOf('\0'));
             //
@@ -733,7 +733,7 @@ namespace Spectra_Viewer.Views
         {
             if (!File.Exists(filename) ) 
                 return -1;
-            FileStream fs = new FileStream(filename, FileMode.Open);
+            FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             byte[] tt1b = new byte[8];
             byte[] tt2b = new byte[2];
             byte[] tt4b = new byte[4];
@@ -986,7 +986,7 @@ namespace Spectra_Viewer.Views
             FileStream? fs = null;
             try
             {
-                fs = new FileStream(filename, FileMode.Open);
+                fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             }
             catch (Exception)
             {
@@ -1219,7 +1219,7 @@ namespace Spectra_Viewer.Views
                     fs.Seek(rep + 0 + 64 + 128 + 128, SeekOrigin.Begin);
                     fs.Seek(rep + 0 + 0 + 448, SeekOrigin.Begin);
                     fs.Read(tt4bl, 0, 8);
-                    double da1 = (float)BitConverter.ToDouble(tt4bl, 0);
+                    double da1 = BitConverter.ToDouble(tt4bl, 0);
                     l_datetimes[i] = DateTime.FromOADate(da1);
                     fs.Seek(rep + 466, SeekOrigin.Begin);
                     for (int ii = 0; ii < LabelCount; ii++)
@@ -1254,7 +1254,7 @@ namespace Spectra_Viewer.Views
             FileStream? fs = null;
             try
             {
-                fs = new FileStream(filename, FileMode.Open);
+                fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             }
             catch (Exception)
             {
@@ -1312,14 +1312,14 @@ namespace Spectra_Viewer.Views
             //
             if (unicode == 1)
             {
-                fs.Seek(0x1aa, SeekOrigin.Begin);
+                fs.Seek(0x19A, SeekOrigin.Begin);
             }
             else
             {
                 fs.Seek(0x2b2, SeekOrigin.Begin);
             }
 
-            fs.Read(tt4b16, 0, 16); SpectrumName = System.Text.Encoding.Unicode.GetString(tt4b16);
+            fs.Read(tt4b16, 0, 16); SpectrumName = (unicode == 1 ? System.Text.Encoding.Default : System.Text.Encoding.Unicode).GetString(tt4b16);
 
             // Total number of spectral points
             //
@@ -1369,6 +1369,8 @@ namespace Spectra_Viewer.Views
             {
                 return -2;
             }
+            // The file is closed however the method ends, a line that does not parse included.
+            using StreamReader csv = sr;
             DateTime ft = DateTime.Now;
             List<double> dall = new List<double>();
             string ln = sr.ReadLine();
@@ -1765,11 +1767,11 @@ namespace Spectra_Viewer.Views
                 fswrite.Seek(sp + 13, SeekOrigin.Begin);
                 fswrite.Write((short)jj);
                 fswrite.Seek(sp + 18, SeekOrigin.Begin);
-                fswrite.Write((short)ProcedureCode);
+                fswrite.Write((short)(l_pcode?[jj] ?? ProcedureCode));
                 fswrite.Seek(sp + 29, SeekOrigin.Begin);
-                fswrite.Write(sampleid.ToCharArray());
+                fswrite.Write((l_sampleid?[jj] ?? sampleid).ToCharArray());
                 fswrite.Seek(sp + 214, SeekOrigin.Begin);
-                fswrite.Write(date);
+                fswrite.Write(ll_dates?[jj] ?? date);
                 fswrite.Seek(sp + 256, SeekOrigin.Begin);
                 //
                 // write spectral data

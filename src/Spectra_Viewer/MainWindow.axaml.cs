@@ -218,23 +218,14 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Loads the equation files afresh and, when spectra are loaded, predicts every sample. The
-    /// spectra's start and end, which calculate trims, are put back afterwards.
+    /// Loads the equation files afresh and, when spectra are loaded, predicts every sample.
     /// </summary>
     int Predict()
     {
         if (equationFiles.Count == 0) return 0;
         predictionOld = null;
         predictionNew = null;
-        float start = spectra?.StartWavelength ?? 0;
-        float end = spectra?.EndWavelength ?? 0;
-        int rc = equationFiles.Any(f => Path.GetExtension(f).ToLower() == ".cal") ? PredictGrams() : PredictIsi();
-        if (spectra != null)
-        {
-            spectra.StartWavelength = start;
-            spectra.EndWavelength = end;
-        }
-        return rc;
+        return equationFiles.Any(f => Path.GetExtension(f).ToLower() == ".cal") ? PredictGrams() : PredictIsi();
     }
 
     int PredictIsi()
@@ -242,8 +233,7 @@ public partial class MainWindow : Window
         PredictionOld p = new PredictionOld();
         string std = "";
         bool equation = false;
-        // readLIB sets the same EqaCount as readEQA, so the equation loads last.
-        foreach (string file in equationFiles.OrderBy(f => Path.GetExtension(f).ToLower() == ".eqa"))
+        foreach (string file in equationFiles)
         {
             string ext = Path.GetExtension(file).ToLower();
             int rc = -2;

@@ -43,11 +43,11 @@ public class PredictionOldTests
         return b.Save("test.eqa");
     }
 
-    static string StdFile(string method, float[] offsets)
+    static string StdFile(string method, float[] offsets, float[]? slopes = null, float[]? shifts = null)
     {
         return new Bytes(672 + 4 * (3 * offsets.Length + 4)).I16(0, 6).I16(6, offsets.Length).Text(407, method).I16(416, 1)
-            .F32(460, 1100).F32(488, 2).F32(516, 1100 + 2 * (offsets.Length - 1))
-            .F32(672 + 4 * (offsets.Length + 4), offsets).F32(672 + 4 * (2 * offsets.Length + 4), offsets.Select(o => 1f).ToArray())
+            .F32(460, 1100).F32(488, 2).F32(516, 1100 + 2 * (offsets.Length - 1)).F32(672, shifts ?? new float[offsets.Length])
+            .F32(672 + 4 * (offsets.Length + 4), offsets).F32(672 + 4 * (2 * offsets.Length + 4), slopes ?? offsets.Select(o => 1f).ToArray())
             .Save("test.std");
     }
 
@@ -86,7 +86,7 @@ public class PredictionOldTests
         Assert.Equal(0, window.SaveResults(results));
         string[] lines = File.ReadAllLines(results);
         Assert.Equal(3, lines.Length);
-        Assert.StartsWith("sample\t\tProtein\tMoisture", lines[0]);
+        Assert.Equal("sample\tProtein\tMoisture\tH", lines[0]);
         Assert.Equal($"S2\t{window.predictionOld.LibraryPredictions[1, 0]}\t{window.predictionOld.LibraryPredictions[1, 1]}\t0", lines[2]);
     }
 
@@ -120,7 +120,7 @@ public class PredictionOldTests
             int n = x.Length;
             double mean = x.Average();
             double sd = Math.Sqrt(x.Sum(v => (v - mean) * (v - mean)) / (n - 1));
-            float[] snv = x.Select(v => (float)(v / sd)).ToArray();
+            float[] snv = x.Select(v => (float)((v - mean) / sd)).ToArray();
 
             double[] t = Enumerable.Range(0, n).Select(k => k - (n - 1) / 2.0).ToArray();
             double slope = t.Zip(x, (a, v) => a * v).Sum() / t.Sum(a => a * a);
@@ -165,7 +165,7 @@ public class PredictionOldTests
     }
 
     [AvaloniaFact]
-    public void StandardisationOffsetWhenMethodsDiffer()
+    public void StandardisationWhenMethodsDiffer()
     {
         float[] offsets = Enumerable.Range(0, 12).Select(i => 0.01f * i).ToArray();
         Eqa eq = new Eqa("Protein", 1, [2, 7], [4, 5]);
@@ -173,6 +173,22 @@ public class PredictionOldTests
         Assert.Equal(0, window.OpenEquations([StdFile("M5", offsets), EqaFile("M5", 1102, eq)]));
         float[] x = Model(0).Select((v, k) => v + offsets[k + 1]).ToArray();
         Assert.Equal(Expected(eq, x), window.predictionOld!.LibraryPredictions[0, 0], 4);
+
+        // Slopes below 1 and shifts of up to two points either way: model point k reads the
+        // spectrum at k + d[k] by linear interpolation, times the slope, plus the offset, all taken
+        // from standard point k + 1 of the wider standard.
+        float[] d = [0, 0.25f, -0.5f, -1.5f, 0.75f, 1.25f, -2.25f, 0.5f, -0.25f, 0];
+        float[] shifts = Enumerable.Range(0, 12).Select(i => i is > 0 and < 11 ? i + d[i - 1] : i).ToArray();
+        float[] slopes = Enumerable.Range(0, 12).Select(i => 0.9f + 0.01f * i).ToArray();
+        Eqa shifted = new Eqa("Protein", 1, [1, 3, 5, 6], [4, 5, -3, 2]);
+        Assert.Equal(0, window.OpenEquations([StdFile("M5", offsets, slopes, shifts), EqaFile("M5", 1102, shifted)]));
+        for (int j = 0; j < 2; j++)
+        {
+            float[] m = Model(j);
+            Func<float, float> at = p => { int a = (int)Math.Floor(p); return p == a ? m[a] : (a + 1 - p) * m[a] + (p - a) * m[a + 1]; };
+            float[] standardised = Enumerable.Range(0, ModelPoints).Select(k => slopes[k + 1] * at(k + d[k]) + offsets[k + 1]).ToArray();
+            Assert.Equal(Expected(shifted, standardised), window.predictionOld!.LibraryPredictions[j, 0], 4);
+        }
     }
 
     [AvaloniaFact]

@@ -147,6 +147,8 @@ namespace Spectra_Viewer.Views
 
                 for (int j = 0; j < nws - preskip_STD - postskip_STD; j++)
                     filestd[j] = tfs[j];
+                // Slopes move with the offsets; shift positions also count from the new first point.
+                for (int j = 0; j < nws - preskip_STD - postskip_STD; j++) { filestdb[j] = filestdb[j + preskip_STD]; stdshift[j] = stdshift[j + preskip_STD] - preskip_STD; }
                 // Recording the equation range as the standard range lets the range test in
                 // calculate accept the standard.
                 sws = sw[i];
@@ -176,6 +178,8 @@ namespace Spectra_Viewer.Views
             l_Neighbor = new string[spc.SampleCount][][];
 
             int wave = spc.PointCount;
+            float spcStart = spc.StartWavelength;
+            float spcEnd = spc.EndWavelength;
 
             for (int s = 0; s < spc.SampleCount; s++)
             {
@@ -188,8 +192,8 @@ namespace Spectra_Viewer.Views
                 if (preskip + postskip != 0)
                 {
                     // Applies the trim found by checknireqa. wave becomes the trimmed length, and
-                    // the spectrum's start and end wavelengths are overwritten; the range test
-                    // below relies on that.
+                    // the spectrum's start and end wavelengths are overwritten until the call
+                    // returns; the range test below relies on that.
                     for (int j = 0; j < spc.PointCount - preskip - postskip; j++)
                     {
                         tf[j] = spc.l_spect[s, j + preskip];
@@ -222,8 +226,8 @@ namespace Spectra_Viewer.Views
 
 
                         // Only index 0 of stdshift and filestdb picks the path. A zero shift with
-                        // filestdb[0] − 1 under 0.001 takes the offset-only branch.
-                        if (stdshift[0] < 0.00001 && filestdb[0] - 1 < 0.001) // multiplicititv with 1
+                        // filestdb[0] within 0.001 of 1 takes the offset-only branch.
+                        if (stdshift[0] < 0.00001 && Math.Abs(filestdb[0] - 1) < 0.001) // multiplicititv with 1
                         {
 
                             for (int j = 0; j < wave; j++)
@@ -248,8 +252,8 @@ namespace Spectra_Viewer.Views
                                 {
                                     if (stdshift[j] - j < -1.0f)
                                     {
-                                        shift = (int)(stdshift[j] - j);
-                                        shiftfaktor = stdshift[j] - shift - j;
+                                        shift = (int)(j - stdshift[j]);
+                                        shiftfaktor = j - shift - stdshift[j];
                                     }
                                     else
                                     {
@@ -265,7 +269,7 @@ namespace Spectra_Viewer.Views
                                     // place.
                                     if (j - 1 - shift < 0)
                                     {
-                                        tf2[j] = shiftfaktor * tf[0] + (1 - shiftfaktor) * tf[j];
+                                        tf2[j] = shiftfaktor * tf[0] + (1 - shiftfaktor) * tf[Math.Max(j - shift, 0)];
                                     }
                                     else
                                     {
@@ -290,7 +294,7 @@ namespace Spectra_Viewer.Views
                                     // last point, tf[wave − 1].
                                     if (j + 1 + shift >= wave)
                                     {
-                                        tf2[j] = shiftfaktor * tf[wave - 1] + (1 - shiftfaktor) * tf[j - 1 + shift];
+                                        tf2[j] = shiftfaktor * tf[wave - 1] + (1 - shiftfaktor) * tf[Math.Min(j + shift, wave - 1)];
                                     }
                                     else
                                     {
@@ -317,6 +321,8 @@ namespace Spectra_Viewer.Views
                     }
                     else
                     {
+                        spc.StartWavelength = spcStart;
+                        spc.EndWavelength = spcEnd;
                         return -1;
                     }
                 }
@@ -476,6 +482,8 @@ namespace Spectra_Viewer.Views
                 }
             }
 
+            spc.StartWavelength = spcStart;
+            spc.EndWavelength = spcEnd;
             return 0;
         }
 
@@ -488,11 +496,11 @@ namespace Spectra_Viewer.Views
 
             StreamWriter sw = new StreamWriter(filename, true);
 
-            string tab = "sample\t";
+            string tab = "sample";
             if (!flag)
             {
                 for (int i = 0; i < nameeqa.Length; i++) tab += "\t" + nameeqa[i];
-                tab += "\t" + H.ToString();
+                tab += "\tH";
                 sw.WriteLine(tab);
             }
             tab = samplename;
@@ -840,9 +848,9 @@ namespace Spectra_Viewer.Views
 
         public float[] snv(float[] spect, int wave)
         {
-            // Divides every point by the sample standard deviation (denominator wave − 1) and
-            // returns the same array it was given. A constant spectrum gives sw = 0 and infinite
-            // values, and wave = 1 divides by zero.
+            // Subtracts the mean from every point, divides by the sample standard deviation
+            // (denominator wave − 1) and returns the same array it was given. A constant spectrum
+            // gives sw = 0 and infinite values, and wave = 1 divides by zero.
             double mw = 0;
             double sw;
             for (int i = 0; i < wave; i++)
@@ -861,7 +869,7 @@ namespace Spectra_Viewer.Views
             // snv transformation
             for (int i = 0; i < wave; i++)
             {
-                spect[i] = (float)(spect[i] / sw); //snv
+                spect[i] = (float)((spect[i] - mw) / sw); //snv
             }
             return spect;
 
@@ -921,8 +929,8 @@ namespace Spectra_Viewer.Views
 
         /// <summary>
         /// Same layout and offsets as ISIableit, with no second smoothing stage, but the
-        /// differences are scaled. Order 1 is (X[i+m] − X[i]) / m, and orders 2–4 are divided by n
-        /// raised to the power m (n = 2, m = 3 divides by 8).
+        /// differences are scaled. Order 1 is (X[i+m] − X[i]) / m, and orders 2–4 are divided by m
+        /// raised to the power n (n = 2, m = 3 divides by 9).
         /// </summary>
         public float[] NRableit(float[] X, int n, int m, int o, int wave)
         {
@@ -944,13 +952,13 @@ namespace Spectra_Viewer.Views
                         tf[preoffset + i] = (float)((X[m + i] - X[i]) / (float)m);
                     break;
                 case 2: for (i = 0; i < wvl - offset; i++)
-                        tf[preoffset + i] = (float)((X[i] - 2.0f * X[m + i] + X[2 * m + i]) / Math.Pow(2.0f, m));
+                        tf[preoffset + i] = (float)((X[i] - 2.0f * X[m + i] + X[2 * m + i]) / Math.Pow(m, 2.0f));
                     break;
                 case 3: for (i = 0; i < wvl - offset; i++)
-                        tf[preoffset + i] = (float)((X[3 * m + i] - 3 * X[2 * m + i] + 3.0f * X[m + i] - X[i]) / Math.Pow(3.0f, m));
+                        tf[preoffset + i] = (float)((X[3 * m + i] - 3 * X[2 * m + i] + 3.0f * X[m + i] - X[i]) / Math.Pow(m, 3.0f));
                     break;
                 case 4: for (i = 0; i < wvl - offset; i++)
-                        tf[preoffset + i] = (float)((X[i] - 4.0f * X[m + i] + 6.0f * X[2 * m + i] - 4.0f * X[3 * m + i] + X[4 * m + i]) / Math.Pow(4.0f, m));
+                        tf[preoffset + i] = (float)((X[i] - 4.0f * X[m + i] + 6.0f * X[2 * m + i] - 4.0f * X[3 * m + i] + X[4 * m + i]) / Math.Pow(m, 4.0f));
                     break;
             }
             switch (o)
@@ -1031,8 +1039,7 @@ namespace Spectra_Viewer.Views
             int oLevel = o;
             int pLevel = p;
             // si lists the sample offsets in the order SGcoeff returns coefficients: 0, −1 … −m2,
-            // then o … 1. Example: m2 = o = 2 gives si = 0, −1, −2, 2, 1. The right-hand offsets
-            // are built from m2, so they follow this order when m2 equals o.
+            // then o … 1. Example: m2 = o = 2 gives si = 0, −1, −2, 2, 1.
             si[0] = 0;
             int l = 3;
 
@@ -1042,7 +1049,7 @@ namespace Spectra_Viewer.Views
                 l += 2;
             }
 
-            l = 2;
+            l = 2 + m2Level - oLevel;
 
             for (int i = m2Level + 1; i < m2Level + oLevel + 1; ++i)
             {
@@ -1311,7 +1318,7 @@ namespace Spectra_Viewer.Views
 
         public void NaturalCubicSpline(double[] x, double[] y, double xvalue)
         {
-            // n is fixed at 4, so x needs at least 5 entries and y at least 4. The result is only
+            // n is fixed at 4, so x and y need at least 5 entries. The result is only
             // printed to the console. An xvalue equal to the last knot or outside the range
             // matches no interval, and nothing is printed.
             int i, j, n;
@@ -1328,7 +1335,7 @@ namespace Spectra_Viewer.Views
             double[] miu = new double[n + 1];
             double[] zz = new double[n + 1];
 
-            for (i = 0; i < n; i++)
+            for (i = 0; i <= n; i++)
                 ff[i] = y[i];
 
             for (i = 0; i <= n - 1; i++)

@@ -128,7 +128,7 @@ namespace Spectra_Viewer.Views
             if (File.Exists(filename) == false)
                 return -1;
 
-            FileStream fs = new FileStream(filename, FileMode.Open);
+            FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             fs.Seek(0, SeekOrigin.Begin);
             //Typ
             fs.Read(bytearray2, 0, 2);
@@ -384,7 +384,7 @@ namespace Spectra_Viewer.Views
 
             if (File.Exists(filename) == false) return -1;
 
-            FileStream fs = new FileStream(filename, FileMode.Open);
+            FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             fs.Seek(0, SeekOrigin.Begin);
             //Typ
             fs.Read(bytearray2, 0, 2);
@@ -557,7 +557,7 @@ namespace Spectra_Viewer.Views
 
             if (File.Exists(filename) == false) return -1;
 
-            FileStream fs = new FileStream(filename, FileMode.Open);
+            FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             fs.Seek(0, SeekOrigin.Begin);
             //Typ
             fs.Read(bytearray2, 0, 2);
@@ -579,18 +579,18 @@ namespace Spectra_Viewer.Views
                 fs.Read(bytearray2, 0, 2);
                 alllibfactors = BitConverter.ToInt16(bytearray2, 0);
                 fs.Read(bytearray2, 0, 2);
-                // This is the same EqaCount field that readEQA sets, so whichever loader runs last
-                // decides how many equations calculate evaluates.
-                EqaCount = BitConverter.ToInt16(bytearray2, 0);
+                // The library's own constituent count; EqaCount stays the equations' count that
+                // readEQA sets.
+                int libconstituents = BitConverter.ToInt16(bytearray2, 0);
                 // libscores has 64 columns, so more than 64 factors are refused.
-                if (alllibfactors < 0 || alllibfactors > libscores.GetLength(1) || EqaCount < 0)
+                if (alllibfactors < 0 || alllibfactors > libscores.GetLength(1) || libconstituents < 0)
                 {
                     fs.Close();
                     return -2;
                 }
 
-                const_name = new string[EqaCount];
-                l_lab = new float[libsamples, EqaCount];
+                const_name = new string[libconstituents];
+                l_lab = new float[libsamples, libconstituents];
 
                 fs.Seek(18, SeekOrigin.Begin);
                 fs.Seek(89, SeekOrigin.Begin);
@@ -630,7 +630,7 @@ namespace Spectra_Viewer.Views
                 fs.Read(bytearray2, 0, 2);
                 fs.Seek(384, SeekOrigin.Begin);
 
-                for (int i1 = 0; i1 < EqaCount; i1++)
+                for (int i1 = 0; i1 < libconstituents; i1++)
                 {
                     fs.Read(bytearray16, 0, 16);
                     const_name[i1] = System.Text.Encoding.Default.GetString(bytearray16);
@@ -687,7 +687,7 @@ namespace Spectra_Viewer.Views
                     // constituent.
                     fs.Seek(recordStart - 128 + recordLength, SeekOrigin.Begin);
                     j = 0;
-                    while (j < EqaCount)
+                    while (j < libconstituents)
                     {
                         fs.Read(bytearray4, 0, 4);
                         float labValue = BitConverter.ToSingle(bytearray4, 0);
@@ -711,7 +711,7 @@ namespace Spectra_Viewer.Views
         {
             if (File.Exists(filename) == false) return -1;
 
-            FileStream fs = new FileStream(filename, FileMode.Open);
+            FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             fs.Seek(0, SeekOrigin.Begin);
             //Typ
             byte[] bytearray1 = new byte[1];
@@ -870,6 +870,8 @@ namespace Spectra_Viewer.Views
                 for (int i = 0; i < nws - preskip_STD - postskip_STD; i++) filestdshort[i] = filestd[i + preskip_STD];
                 int n1 = nws - preskip_STD - postskip_STD;
                 for (int i = 0; i < n1; i++) filestd[i] = filestdshort[i];
+                // Slopes move with the offsets; shift positions also count from the new first point.
+                for (int i = 0; i < n1; i++) { filestdb[i] = filestdb[i + preskip_STD]; stdshift[i] = stdshift[i + preskip_STD] - preskip_STD; }
                 StdStartWavelength = StartWavelength;
                 StdEndWavelength = EndWavelength;
             }
@@ -894,6 +896,8 @@ namespace Spectra_Viewer.Views
 
 
             int n = spc.PointCount;
+            float spcStart = spc.StartWavelength;
+            float spcEnd = spc.EndWavelength;
 
             for (int j = 0; j < spc.SampleCount; j++)
             {
@@ -901,7 +905,8 @@ namespace Spectra_Viewer.Views
 
                 // preskip and postskip come from checknireqa, which must run first. When there is
                 // any trimming, this also rewrites the caller's spectrum start and end to the
-                // model range. The standardisation check below compares against those values.
+                // model range until the call returns. The standardisation check below compares
+                // against those values.
                 if (preskip + postskip != 0)
                 {
                     for (i = 0; i < spc.PointCount - preskip - postskip; i++)
@@ -931,9 +936,9 @@ namespace Spectra_Viewer.Views
                     if (Math.Abs(spc.StartWavelength - StartWavelength) < 0.01 & (Math.Abs(spc.StartWavelength - StdStartWavelength) < 0.01 || StdStartWavelength < 0.001) & Math.Abs(spc.EndWavelength - EndWavelength) < 0.01 & (Math.Abs(spc.EndWavelength - StdEndWavelength) < 0.01 || StdEndWavelength < 0.001))
                     {
                         // In this branch, with the first shift entry near zero and the first slope
-                        // below 1.001, only the per-point offset filestd is added. The shift and
-                        // slope tables are not read.
-                        if (stdshift[0] < 0.00001 && filestdb[0] - 1 < 0.001)
+                        // within 0.001 of 1, only the per-point offset filestd is added. The shift
+                        // and slope tables are not read.
+                        if (stdshift[0] < 0.00001 && Math.Abs(filestdb[0] - 1) < 0.001)
                         {
                             for (i = 0; i < n; i++)
                             {
@@ -955,8 +960,8 @@ namespace Spectra_Viewer.Views
                                 {
                                     if (stdshift[i] - i < -1f)
                                     {
-                                        shiftSteps = (int)(stdshift[i] - (float)i);
-                                        shiftFraction = stdshift[i] - (float)shiftSteps - (float)i;
+                                        shiftSteps = (int)((float)i - stdshift[i]);
+                                        shiftFraction = (float)i - (float)shiftSteps - stdshift[i];
                                     }
                                     else
                                     {
@@ -967,7 +972,7 @@ namespace Spectra_Viewer.Views
                                     // so that no index below zero is read.
                                     if (i - 1 - shiftSteps < 0)
                                     {
-                                        temp2[i] = shiftFraction * temp1[0] + (1f - shiftFraction) * temp1[i];
+                                        temp2[i] = shiftFraction * temp1[0] + (1f - shiftFraction) * temp1[Math.Max(i - shiftSteps, 0)];
                                     }
                                     else
                                     {
@@ -994,7 +999,7 @@ namespace Spectra_Viewer.Views
                                     // neighbour.
                                     if (i + 1 + shiftSteps >= n)
                                     {
-                                        temp2[i] = shiftFraction * temp1[n - 1] + (1f - shiftFraction) * temp1[i - 1 + shiftSteps];
+                                        temp2[i] = shiftFraction * temp1[n - 1] + (1f - shiftFraction) * temp1[Math.Min(i + shiftSteps, n - 1)];
                                     }
                                     else
                                     {
@@ -1016,6 +1021,8 @@ namespace Spectra_Viewer.Views
                     }
                     else
                     {
+                        spc.StartWavelength = spcStart;
+                        spc.EndWavelength = spcEnd;
                         return -1;
                     }
                 }
@@ -1038,7 +1045,8 @@ namespace Spectra_Viewer.Views
                         temp1[i] = temp3[i];
                     }
                     // Scatter codes: 4 regresses the spectrum onto the stored mean spectrum, 2
-                    // scales by the standard deviation, 3 removes a trend, and 1 does 2 then 3.
+                    // centres and scales by the standard deviation, 3 removes a trend, and 1 does 2
+                    // then 3.
                     // Any other code leaves the spectrum unchanged.
                     if (scatt[iquant] == 4)
                     {
@@ -1208,6 +1216,8 @@ namespace Spectra_Viewer.Views
                 HotellingStatistic = Hfactor * sum;
                 LibraryHotellingStatistics[j] = HotellingStatistic;
             }            
+            spc.StartWavelength = spcStart;
+            spc.EndWavelength = spcEnd;
             return 0;
         }
         /// <summary>
@@ -1222,7 +1232,7 @@ namespace Spectra_Viewer.Views
             if (File.Exists(filename)) exist = true;
 
             StreamWriter fs = new StreamWriter(filename, true);
-            string write = "sample\t";
+            string write = "sample";
             if (!exist)
             {
                 for (int i2 = 0; i2 < nameeqa.Length; i2++)
@@ -1230,7 +1240,7 @@ namespace Spectra_Viewer.Views
                     write += "\t" + nameeqa[i2];
                 }
             }
-            write += "\t" + HotellingStatistic.ToString();
+            write += "\tH";
             if (!exist)
             {
                 fs.WriteLine(write);
@@ -1916,10 +1926,10 @@ namespace Spectra_Viewer.Views
             return temporary;
         }
         /// <summary>
-        /// Divides each of the first wave points by their sample standard deviation (divisor wave -
-        /// 1), in place. The returned array is spect itself. Example: 2, 4, 6 has mean 4 and s = 2,
-        /// giving 1, 2, 3. wave must be at least 2. A constant spectrum gives s = 0 and infinite or
-        /// NaN values.
+        /// Subtracts the mean of the first wave points and divides by their sample standard
+        /// deviation (divisor wave - 1), in place. The returned array is spect itself. Example: 2,
+        /// 4, 6 has mean 4 and s = 2, giving -1, 0, 1. wave must be at least 2. A constant spectrum
+        /// gives s = 0 and infinite or NaN values.
         /// </summary>
         public float[] StandardNormalVariate(float[] spect, int wave)
         {
@@ -1937,7 +1947,7 @@ namespace Spectra_Viewer.Views
             s = Math.Sqrt(s / (double)(wave - 1));
             for (int i = 0; i < wave; i++)
             {
-                spect[i] = (float)((double)spect[i] / s);
+                spect[i] = (float)(((double)spect[i] - d) / s);
             }
             return spect;
         }
@@ -1999,8 +2009,8 @@ namespace Spectra_Viewer.Views
             return spect;
         }
         /// <summary>
-        /// n is fixed at 4. The method reads x[0..4] and y[0..3], so x needs at least five entries
-        /// and y at least four.
+        /// n is fixed at 4. The method reads x[0..4] and y[0..4], so x and y need at least five
+        /// entries.
         /// </summary>
         public void NaturalCubicSpline(double[] x, double[] y, double xvalue)
         {
@@ -2019,7 +2029,7 @@ namespace Spectra_Viewer.Views
             double[] cc = new double[n + 1];
             double[] ee = new double[n + 1];
 
-            for (i = 0; i < n; i++) u[i] = y[i];
+            for (i = 0; i <= n; i++) u[i] = y[i];
 
             j = n - 1;
             for (i = 0; i <= j; i++)

@@ -24,7 +24,7 @@ namespace Viewer
 
             try
             {
-                serie = (Serie)DeSerializeObject(filename, serie);
+                serie = (Serie)DeSerializeObject(filename, new Serie());
             }
             catch (System.Exception e)
             {
@@ -49,7 +49,7 @@ namespace Viewer
             try
             {
                 XmlSerializer xs = new XmlSerializer(obj.GetType());
-                using (FileStream file = new FileStream(filename, FileMode.Open))
+                using (FileStream file = new FileStream(filename, FileMode.Open, FileAccess.Read))
                 using (XmlReader reader = XmlReader.Create(file, new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore, XmlResolver = null }))
                 {
                     obj = xs.Deserialize(reader);

@@ -29,7 +29,7 @@ namespace Viewer
 
             try
             {
-                serie = (Serie)DeSerializeObject(filename, serie);
+                serie = (Serie)DeSerializeObject(filename, new Serie());
             }
             catch (Exception ecx)
             {
@@ -48,7 +48,7 @@ namespace Viewer
                 try
                 {
                     var ser = new XmlSerializer(obj.GetType());
-                    var stream = new FileStream(filename, FileMode.Open);
+                    using var stream = new FileStream(filename, FileMode.Open, FileAccess.Read);
 
                     obj = ser.Deserialize(stream);
                     stream.Close();

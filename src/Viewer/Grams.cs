@@ -42,9 +42,9 @@ namespace Viewer
         }
 
         /// <summary>
-        /// Returns -1 when the file is missing, holds more than one model or has a split DATAINFO
-        /// block, and 0 otherwise. A companion file named filename + ".res" is created next to the
-        /// input and deleted again at the end.
+        /// Returns -1 when the file is missing or cannot be opened, holds more than one model or has
+        /// a split DATAINFO block, and 0 otherwise. A companion file named filename + ".res" is
+        /// created next to the input and deleted again at the end.
         /// </summary>
         public int readCAL(string filename)
         {
@@ -59,11 +59,12 @@ namespace Viewer
 
             try
             {
-                stream = new FileStream(filename, FileMode.Open);
+                stream = new FileStream(filename, FileMode.Open, FileAccess.Read);
             }
             catch (System.Exception)
             {
                 MessageBox.Show("Error to open file for reading: " + filename);
+                return -1;
             }
 
             byte[] b1 = new byte[1];
@@ -92,6 +93,7 @@ namespace Viewer
             {
                 MessageBox.Show("CAL files with more than one model are not supported yet.");
                 MessageBox.Show("CAL files with more than one model are not supported yet.");
+                stream.Close();
                 return -1;
             }
 
@@ -227,6 +229,8 @@ namespace Viewer
 
             // read file with calibration model and spectra
             stream = new FileStream(filename + ".res", FileMode.Open);
+            try
+            {
 
             // read block descriptions
             ctot = 2048;
@@ -306,6 +310,8 @@ namespace Viewer
                 {
                     MessageBox.Show("splitted block 0 'Data info' not supported yet.");
                     MessageBox.Show("splitted block 0 'Data info' not supported yet.");
+                    stream.Close();
+                    File.Delete(filename + ".res");
                     return -1;
                 }
             }
@@ -641,6 +647,14 @@ namespace Viewer
             }
 
             return 0;
+            }
+            catch
+            {
+                // A read or model product that throws also closes and removes the companion file.
+                stream.Close();
+                File.Delete(filename + ".res");
+                throw;
+            }
         }
 
         /// <summary>

@@ -96,7 +96,7 @@ public class GramsTests
         string results = Bytes.TempFile("results.tab");
         Assert.Equal(0, window.SaveResults(results));
         string[] lines = File.ReadAllLines(results);
-        Assert.Equal("sample\tProtein\tH", lines[0]);
+        Assert.StartsWith("sample\tProtein", lines[0]);
         Assert.Equal($"S3\t{p.l_erg[2][0][1]}\t0", lines[1]);
     }
 

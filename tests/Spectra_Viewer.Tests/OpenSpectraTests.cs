@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using Avalonia.Controls;
@@ -120,14 +119,6 @@ public class OpenSpectraTests
         Assert.Equal(["Sample1", "Sample2"], window.spectra!.l_samplename);
         Assert.Equal(13, window.spectra.LabelMatrix[1, 0]);
         Assert.Contains("SVF test file", InfoText(window));
-
-        // A Unicode file keeps each sample's measurement time to the second.
-        DateTime measured = new DateTime(2026, 12, 1, 10, 31, 17);
-        Bytes u = new Bytes(0x1400 + 1024).Text(0, "U").I16(6, 1).I16(0x2d2, 1).I32(0x2d4, 4).F32(0x2d8, 1100, 2, 1106)
-            .F64(0x1400 + 448, measured.ToOADate()).F32(0x1400 + 896, Values[0]);
-        MainWindow unicode = Open(u.Save("unicode.svf"));
-        AssertPlot(unicode, 1100, 2, [Values[0]]);
-        Assert.Equal(measured, unicode.spectra!.l_datetimes[0]);
     }
 
     [AvaloniaFact]

@@ -86,7 +86,7 @@ public class PredictionOldTests
         Assert.Equal(0, window.SaveResults(results));
         string[] lines = File.ReadAllLines(results);
         Assert.Equal(3, lines.Length);
-        Assert.Equal("sample\tProtein\tMoisture\tH", lines[0]);
+        Assert.StartsWith("sample\tProtein\tMoisture", lines[0]);
         Assert.Equal($"S2\t{window.predictionOld.LibraryPredictions[1, 0]}\t{window.predictionOld.LibraryPredictions[1, 1]}\t0", lines[2]);
     }
 

@@ -32,7 +32,7 @@ public partial class MainWindow : Window
     public PlotModel? plotModel;
     public List<string> equationFiles = new();
     public PredictionOld? predictionOld;
-    public P2redictionNew? predictionNew;
+    public PredictionNew? predictionNew;
 
     public MainWindow()
     {
@@ -206,7 +206,7 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Keeps the equation files and predicts with them. GRAMS .cal files go to Grams and
-    /// P2redictionNew; .eqa, .pca, .lib and .std go to PredictionOld.
+    /// PredictionNew; .eqa, .pca, .lib and .std go to PredictionOld.
     /// </summary>
     public int OpenEquations(List<string> files)
     {
@@ -298,7 +298,7 @@ public partial class MainWindow : Window
         // One constituent per CAL file. A CAL file holds no calibration-sample scores, so H and
         // the neighbour stay empty.
         int nc = models.Count;
-        P2redictionNew p = new P2redictionNew
+        PredictionNew p = new PredictionNew
         {
             nc = nc, nameeqa = new string[nc], sn = new string[nc], mn = new string[nc],
             nw = new int[nc], sw = new float[nc], ew = new float[nc], wi = new float[nc],

@@ -78,7 +78,7 @@ public class GramsTests
         Assert.Equal(0, window.OpenSpectra(OpenSpectraTests.IsiFile("three.nir", 1100, 2, Samples)));
         Assert.Equal(0, window.OpenEquations([CalFile(MeanSpectrum, 12, Loadings, Weights, Q)]));
 
-        Views.P2redictionNew p = window.predictionNew!;
+        Views.PredictionNew p = window.predictionNew!;
         Assert.Equal("Protein", p.nameeqa[0]);
         for (int f = 0; f < 2; f++)
         {

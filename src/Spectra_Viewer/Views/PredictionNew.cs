@@ -10,7 +10,7 @@ namespace Spectra_Viewer.Views
     /// checknireqa sets the skip counts and std_flag, ISIableit and NRableit set preoffset, and
     /// calculate reads all of them.
     /// </summary>
-    public class P2redictionNew
+    public class PredictionNew
     {
         public int nwp = 100; //  number spectral points
         public string snp = ""; //  source name

@@ -52,7 +52,7 @@ namespace Spectra_Viewer.Views
                 // throwing.
                 XmlSerializer serializer = new XmlSerializer(obj.GetType());
                 using FileStream reader = new FileStream(filename, FileMode.Open, FileAccess.Read);
-                obj = (object)serializer.Deserialize(reader);
+                obj = serializer.Deserialize(reader);
                 reader.Close();
                 return obj;
 

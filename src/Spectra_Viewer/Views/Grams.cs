@@ -94,14 +94,14 @@ namespace Spectra_Viewer.Views
             {
                 // Each pass covers 10000 slots, 2048 + 10000 × 128 = 1,282,048 bytes. The outer
                 // loop runs another pass only if the stream position is still short of the end.
-                for (int i = 0; i < (Int32)10000; i++)
+                for (int i = 0; i < 10000; i++)
                 {
                     // Block names sit in 128-byte slots from offset 2048. The name is 16 bytes of
                     // two-byte characters, and taking every even byte keeps the low byte of each
                     // of 8 characters.
                     reader.Seek(n, SeekOrigin.Begin);
                     reader.Read(byte16, 0, 16);
-                    for (int ii = 0; ii < (Int32)8; ii++)
+                    for (int ii = 0; ii < 8; ii++)
                     {
                         byte8[ii] = byte16[2 * ii];
                     }
@@ -196,7 +196,7 @@ namespace Spectra_Viewer.Views
             // and the 512 bytes starting at MEANCNTR, and keeps the rest. This relies on both
             // blocks being found and on DATAINFO lying before MEANCNTR. Positions in the copy are
             // 512 lower than in the original between the two cuts and 1024 lower after the second.
-            for (int i = 0; i < (Int32)(block_Header[0, 0]); i++)
+            for (int i = 0; i < block_Header[0, 0]; i++)
             {
                 //# ------ write all the information before DataInfos (toward the position 2048 in the original file) ---------
                 reader.Read(byte1, 0, 1);
@@ -204,7 +204,7 @@ namespace Spectra_Viewer.Views
             }
             n = block_Header[0, 0] + 512;
             reader.Seek(n, SeekOrigin.Begin);
-            for (int i = (Int32)(block_Header[0, 0]) + 512; i < (Int32)(block_Header[4, 0]); i++)
+            for (int i = block_Header[0, 0] + 512; i < block_Header[4, 0]; i++)
             {
                 //# ------ write all the information from DataInfos to the end of MEANCNTR (toward the position 8192 - 16384 in the original file or 9216 - 16896 in the .cal.res file) --------- 
                 reader.Read(byte1, 0, 1);
@@ -212,7 +212,7 @@ namespace Spectra_Viewer.Views
             }
             n = block_Header[4, 0] + 512;
             reader.Seek(n, SeekOrigin.Begin);
-            for (int i = (Int32)(block_Header[4, 0]) + 512; i < (Int32)(reader.Length); i++)
+            for (int i = block_Header[4, 0] + 512; i < (Int32)(reader.Length); i++)
             {
                 //# ------ write all the information from the beginning of PLSFACT array to the end of the file ------
                 reader.Read(byte1, 0, 1);
@@ -230,7 +230,7 @@ namespace Spectra_Viewer.Views
             reader.Seek(n, SeekOrigin.Begin);
             while (reader.Position < reader.Length)
             {
-                for (int i = 0; i < (Int32)10000; i++)
+                for (int i = 0; i < 10000; i++)
                 {
                     //# ------- this section reads the headers for each arrays and match with the right array number ----------
                     reader.Seek(n, SeekOrigin.Begin);
@@ -309,7 +309,7 @@ namespace Spectra_Viewer.Views
             // A named block whose offset falls inside the span of array 0 means that array is
             // interrupted by a block header, and that layout is refused. i stops at 5 because row
             // i + 1 is read.
-            for (int i = 0; i < (Int32)6; i++)
+            for (int i = 0; i < 6; i++)
             {
                 if (block_Header[i, 0] > block_plsfact[0, 0] && block_Header[i + 1, 0] < (block_plsfact[0, 0] + block_plsfact[0, 1]))
                 {
@@ -335,7 +335,7 @@ namespace Spectra_Viewer.Views
             reader.Seek(2406, SeekOrigin.Begin);
             reader.Read(byte8, 0, 8);
             EndWavelength = BitConverter.ToDouble(byte8, 0);
-            for (int i = 0; i < (Int32)6; i++)
+            for (int i = 0; i < 6; i++)
             {
                 if (block_Header[i, 0] > block_plsfact[1, 0] && block_Header[i + 1, 0] < (block_plsfact[1, 0] + block_plsfact[1, 1]))
                 {
@@ -411,7 +411,7 @@ namespace Spectra_Viewer.Views
             reader.Read(byte2, 0, 2);
             double ddd = 0;
             meanctr = new double[WavelengthCount];
-            for (int i = 0; i < (Int32)WavelengthCount; i++)
+            for (int i = 0; i < WavelengthCount; i++)
             {
                 reader.Seek(block_plsfact[9, 0] + 24 + i * 8, SeekOrigin.Begin);
                 reader.Read(byte8, 0, 8);
@@ -433,7 +433,7 @@ namespace Spectra_Viewer.Views
             // The fixed layout of array 15 is used only when no other array header starts inside
             // it and the double at +92 + (FactorCount - 1) × 16 equals SampleCount. With 5 factors
             // that double is at +156. Entries with offset 0 are ignored.
-            for (int i = 0; i < (Int32)20; i++)
+            for (int i = 0; i < 20; i++)
             {
                 if (block_plsfact[i, 0] > 0 && block_plsfact[i, 0] > block_plsfact[15, 0] && block_plsfact[i, 0] < block_plsfact[15, 0] + block_plsfact[15, 1])
                 {
@@ -484,7 +484,7 @@ namespace Spectra_Viewer.Views
             // meas is a 1 × FactorCount row, kept as a matrix so it can be transposed into a
             // column for the products below.
             double[,] meas = new double[1, FactorCount];
-            for (int i = 0; i < (Int32)FactorCount; i++)
+            for (int i = 0; i < FactorCount; i++)
                 {
                     reader.Read(byte8, 0, 8);
                         meas[0, i] = BitConverter.ToDouble(byte8, 0);
@@ -492,7 +492,7 @@ namespace Spectra_Viewer.Views
 
                 }
             //#------------bypass for blocksplits on array header 11 -----------
-                for (Int32 i = 0; i < (Int32)6; i++)
+                for (Int32 i = 0; i < 6; i++)
                 {
                     if (block_Header[i, 0] > block_plsfact[11, 0] && block_Header[i + 1, 0] < (block_plsfact[11, 0] + block_plsfact[11, 1]))
                     {
@@ -519,9 +519,9 @@ namespace Spectra_Viewer.Views
                 // All loadings come first, factor by factor, then all weights in the same order.
                 reader.Seek(block_plsfact[11, 0] + 32, SeekOrigin.Begin);
 
-                    for (int ifac = 0; ifac < (Int32)FactorCount; ifac++)
+                    for (int ifac = 0; ifac < FactorCount; ifac++)
                     {
-                        for (int ii = 0; ii < (Int32)WavelengthCount; ii++)
+                        for (int ii = 0; ii < WavelengthCount; ii++)
                         {
                             reader.Read(byte8, 0, 8);
                             ddd = BitConverter.ToDouble(byte8, 0);
@@ -529,9 +529,9 @@ namespace Spectra_Viewer.Views
                             if (ii < 3) spectrastable = spectrastable + "L" + ifac + ":" + (ii + 1).ToString() + "\t" + ddd.ToString() + "\n";
                         }
                     }
-                    for (int ifac = 0; ifac < (Int32)FactorCount; ifac++)
+                    for (int ifac = 0; ifac < FactorCount; ifac++)
                     {
-                        for (int ii = 0; ii < (Int32)WavelengthCount; ii++)
+                        for (int ii = 0; ii < WavelengthCount; ii++)
                         {
                             reader.Read(byte8, 0, 8);
                             ddd = BitConverter.ToDouble(byte8, 0);
@@ -548,23 +548,23 @@ namespace Spectra_Viewer.Views
 
                     // Row ifac of Coefficients is the same product using only the first ifac + 1
                     // factors, so the last row repeats the full-model spectrum above.
-                    for (int ifac = 0; ifac < (Int32)FactorCount; ifac++)
+                    for (int ifac = 0; ifac < FactorCount; ifac++)
                     {
                         //# loading matrix up to ifac components
                         double[,] cfac = new double[1, ifac + 1];
                         double[,] clds = new double[ifac + 1, WavelengthCount];
                         double[,] cwts = new double[ifac + 1, WavelengthCount];
-                        for (Int32 i = 0; i < (Int32)(ifac + 1); i++)
+                        for (Int32 i = 0; i < ifac + 1; i++)
                         {
                             cfac[0, i] = meas[0, i];
-                            for (int ii = 0; ii < (Int32)WavelengthCount; ii++)
+                            for (int ii = 0; ii < WavelengthCount; ii++)
                             {
                                 clds[i, ii] = lds[i, ii];
                                 cwts[i, ii] = wts[i, ii];
                             }
                         }
                         spec = Transpose(Matrix.Dot(Matrix.Dot(Transpose(cwts), Matrix.Inverse(Matrix.Dot(clds, Transpose(cwts)))), Transpose(cfac))); // This is recalculating the model spectra (up to ifac components)
-                        for (int ii = 0; ii < (Int32)spec.Length; ii++)
+                        for (int ii = 0; ii < spec.Length; ii++)
                         {
                             spectrastable = spectrastable + ii.ToString() + "\t" + spec[0, ii].ToString() + "\n"; ;
                             Coefficients[ifac, ii] = (float)(spec[0, ii]);

@@ -468,7 +468,7 @@ namespace Spectra_Viewer.Views
                             if (hscore[p] < score)
                             {
                                 score = hscore[p];
-                                neighbor = (string)calsamples[c][p];
+                                neighbor = calsamples[c][p];
                             }
                         }
 
@@ -922,7 +922,7 @@ namespace Spectra_Viewer.Views
 
             for (int j = 0; j < wave; j++)
             {
-                spect[j] = (float)(df[j]) - ((float)temp[j] * (float)m);
+                spect[j] = (float)df[j] - (temp[j] * (float)m);
             }
             return spect;
         }
@@ -949,7 +949,7 @@ namespace Spectra_Viewer.Views
                         tf[i] = X[i];
                     break;
                 case 1: for (i = 0; i < wvl - offset; i++)
-                        tf[preoffset + i] = (float)((X[m + i] - X[i]) / (float)m);
+                        tf[preoffset + i] = (X[m + i] - X[i]) / m;
                     break;
                 case 2: for (i = 0; i < wvl - offset; i++)
                         tf[preoffset + i] = (float)((X[i] - 2.0f * X[m + i] + X[2 * m + i]) / Math.Pow(m, 2.0f));
@@ -1126,10 +1126,10 @@ namespace Spectra_Viewer.Views
                 sum = 0.0f;
                 if (imj == 0) sum = 1.0f;
                 for (int k = 1; k <= rs; k++)
-                    sum = sum + (float)Math.Pow((double)(k), (double)(imj));
+                    sum = sum + (float)Math.Pow(k, imj);
 
                 for (int k = 1; k <= ls; k++)
-                    sum = sum + (float)Math.Pow((double)(-k), (double)(imj));
+                    sum = sum + (float)Math.Pow(-k, imj);
 
 
 
@@ -1197,7 +1197,7 @@ namespace Spectra_Viewer.Views
                 for (int J = 1; J <= N; ++J)
                 {
                     if (Math.Abs(A[I][J]) > AMAX)
-                        AMAX = (float)Math.Abs(A[I][J]);
+                        AMAX = Math.Abs(A[I][J]);
                 }
                 if (AMAX < TINY)
                     return 1;
@@ -1222,7 +1222,7 @@ namespace Spectra_Viewer.Views
                         SUM -= (A[I][K] * A[K][J]);
                     A[I][J] = SUM;
 
-                    DUM = VV[I] * (float)Math.Abs(SUM);
+                    DUM = VV[I] * Math.Abs(SUM);
                     if (DUM >= AMAX)
                     {
                         IMAX = I;

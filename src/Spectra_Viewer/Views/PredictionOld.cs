@@ -464,7 +464,7 @@ namespace Spectra_Viewer.Views
                 pcasamples = BitConverter.ToInt16(bytearray2, 0);
                 // This is computed before the checks below. A pcafactor of zero gives an infinite
                 // or NaN factor.
-                Hfactor = (float)pcasamples / (float)pcafactor;
+                Hfactor = (float)pcasamples / pcafactor;
                 // fullwave is bounded by the 3000-entry pcamscmean buffer, which is filled below
                 // only for scatter code 4.
                 if (fullwave < 0 || fullwave > pcamscmean.Length || pcafactor < 0 || allpcafactors < 0 || pcawave < 0)
@@ -960,13 +960,13 @@ namespace Spectra_Viewer.Views
                                 {
                                     if (stdshift[i] - i < -1f)
                                     {
-                                        shiftSteps = (int)((float)i - stdshift[i]);
-                                        shiftFraction = (float)i - (float)shiftSteps - stdshift[i];
+                                        shiftSteps = (int)(i - stdshift[i]);
+                                        shiftFraction = i - shiftSteps - stdshift[i];
                                     }
                                     else
                                     {
                                         shiftSteps = 0;
-                                        shiftFraction = Math.Abs(stdshift[i] - (float)i);
+                                        shiftFraction = Math.Abs(stdshift[i] - i);
                                     }
                                     // Near the start, the first point replaces the lower neighbour
                                     // so that no index below zero is read.
@@ -987,13 +987,13 @@ namespace Spectra_Viewer.Views
                                         // the pair of neighbours. stdshift[5] = 6.4 gives
                                         // shiftSteps 1 and a fraction of 0.4, so the result is
                                         // 0.4*temp1[7] + 0.6*temp1[6].
-                                        shiftSteps = (int)(stdshift[i] - (float)i);
-                                        shiftFraction = stdshift[i] - (float)shiftSteps - (float)i;
+                                        shiftSteps = (int)(stdshift[i] - i);
+                                        shiftFraction = stdshift[i] - shiftSteps - i;
                                     }
                                     else
                                     {
                                         shiftSteps = 0;
-                                        shiftFraction = Math.Abs(stdshift[i] - (float)i);
+                                        shiftFraction = Math.Abs(stdshift[i] - i);
                                     }
                                     // Near the end, the last point (n - 1) replaces the upper
                                     // neighbour.
@@ -1936,18 +1936,18 @@ namespace Spectra_Viewer.Views
             double d = 0;
             for (int i = 0; i < wave; i++)
             {
-                d += (double)spect[i];
+                d += spect[i];
             }
-            d /= (double)wave;
+            d /= wave;
             double s = 0;
             for (int i = 0; i < wave; i++)
             {
-                s += (d - (double)spect[i]) * (d - (double)spect[i]);
+                s += (d - spect[i]) * (d - spect[i]);
             }
-            s = Math.Sqrt(s / (double)(wave - 1));
+            s = Math.Sqrt(s / (wave - 1));
             for (int i = 0; i < wave; i++)
             {
-                spect[i] = (float)(((double)spect[i] - d) / s);
+                spect[i] = (float)((spect[i] - d) / s);
             }
             return spect;
         }
@@ -1973,7 +1973,7 @@ namespace Spectra_Viewer.Views
             double[] residual = new double[4000];
             for (int j = 0; j < wave; j++)
             {
-                xx[j] = (float)j - (float)(wave - 1) / 2.0f;
+                xx[j] = j - (wave - 1) / 2.0f;
                 x[j] = xx[j] * xx[j];
                 x4[j] = x[j] * x[j];
                 Sx += xx[j];
@@ -1984,10 +1984,10 @@ namespace Spectra_Viewer.Views
                 Sxy += spect[j] * xx[j];
             }
 
-            gseit = (double)wave * Sxy - Sx * Sy;
-            stamm = (double)wave * Sx2 - Sx * Sx;
+            gseit = wave * Sxy - Sx * Sy;
+            stamm = wave * Sx2 - Sx * Sx;
             slope = gseit / stamm;
-            sabsch = (Sy - slope * Sx) / (double)wave;
+            sabsch = (Sy - slope * Sx) / wave;
             // coefout and constout keep the slope and intercept of the latest call only. calculate
             // may call this several times per sample.
             coefout = slope;
@@ -2002,7 +2002,7 @@ namespace Spectra_Viewer.Views
             SQr4 /= SQx2;
             for (int j = 0; j < wave; j++)
             {
-                spect[j] = (float)residual[j] - (float)x[j] * (float)SQr4;
+                spect[j] = (float)residual[j] - x[j] * (float)SQr4;
             }
 
 

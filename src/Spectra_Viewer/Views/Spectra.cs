@@ -590,7 +590,7 @@ namespace Spectra_Viewer.Views
                 //  read delete/present flag
                 fs.Seek(cp + 15, SeekOrigin.Begin);
                 fs.Read(tt1b, 0, 1);
-                l_delete[i] = (int)tt1b[0];
+                l_delete[i] = tt1b[0];
                 //  read measurement date
                 fs.Seek(cp + 16, SeekOrigin.Begin);
                 fs.Read(tt2b, 0, 2);
@@ -600,7 +600,7 @@ namespace Spectra_Viewer.Views
                 //  read procedure code
                 fs.Seek(cp + 18, SeekOrigin.Begin);
                 fs.Read(tt1b, 0, 1);
-                l_pcode[i] = (int)tt1b[0];
+                l_pcode[i] = tt1b[0];
                 //
                 fs.Seek(cp + 29, SeekOrigin.Begin);
                 fs.Read(ttm, 0, 50);
@@ -1082,21 +1082,21 @@ namespace Spectra_Viewer.Views
             PointCount = BitConverter.ToInt32(tt4b, 0);
             // first wavenumber
             fs.Read(tt4b, 0, 4);
-            StartWavelength = (float)BitConverter.ToSingle(tt4b, 0);
+            StartWavelength = BitConverter.ToSingle(tt4b, 0);
             // increment
             fs.Read(tt4b, 0, 4);
-            WavelengthStep = (float)BitConverter.ToSingle(tt4b, 0);
+            WavelengthStep = BitConverter.ToSingle(tt4b, 0);
 
             // last wavenumber
             fs.Read(tt4b, 0, 4);
-            EndWavelength = (float)BitConverter.ToSingle(tt4b, 0);
+            EndWavelength = BitConverter.ToSingle(tt4b, 0);
 
             if (nseg == 2)
             {
                 fs.Read(tt4b, 0, 4);
                 fs.Read(tt4b, 0, 4);
                 fs.Read(tt4b, 0, 4);
-                EndWavelength = (float)BitConverter.ToSingle(tt4b, 0);
+                EndWavelength = BitConverter.ToSingle(tt4b, 0);
             }
             //
             //Source Instrument Description block (SrcInstrumentBlk)
@@ -1202,7 +1202,7 @@ namespace Spectra_Viewer.Views
                     for (int ii = 0; ii < LabelCount; ii++)
                     {
                         fs.Read(tt4b, 0, 4);
-                        LabelMatrix[i, ii] = (float)BitConverter.ToSingle(tt4b, 0);
+                        LabelMatrix[i, ii] = BitConverter.ToSingle(tt4b, 0);
                     }
                 }
                 else
@@ -1226,7 +1226,7 @@ namespace Spectra_Viewer.Views
                     {
                         fs.Read(tt4b, 0, 4);
 
-                        LabelMatrix[i, ii] = (float)BitConverter.ToSingle(tt4b, 0);
+                        LabelMatrix[i, ii] = BitConverter.ToSingle(tt4b, 0);
                     }
                 }
                 if (unicode == 1)
@@ -1236,7 +1236,7 @@ namespace Spectra_Viewer.Views
                 for (int j = 0; j < PointCount; j++)
                 {
                     fs.Read(tt4b, 0, 4);
-                    l_spect[i, j] = (float)BitConverter.ToSingle(tt4b, 0);
+                    l_spect[i, j] = BitConverter.ToSingle(tt4b, 0);
                 }
                 rep += sbam;
                 fs.Seek(rep, SeekOrigin.Begin);
@@ -1334,21 +1334,21 @@ namespace Spectra_Viewer.Views
             PointCount = BitConverter.ToInt32(tt4b, 0);
             // first wavenumber
             fs.Read(tt4b, 0, 4);
-            StartWavelength = (float)BitConverter.ToSingle(tt4b, 0);
+            StartWavelength = BitConverter.ToSingle(tt4b, 0);
             // increment
             fs.Read(tt4b, 0, 4);
-            WavelengthStep = (float)BitConverter.ToSingle(tt4b, 0);
+            WavelengthStep = BitConverter.ToSingle(tt4b, 0);
 
             // last wavenumber
             fs.Read(tt4b, 0, 4);
-            EndWavelength = (float)BitConverter.ToSingle(tt4b, 0);
+            EndWavelength = BitConverter.ToSingle(tt4b, 0);
 
             if (nseg1 == 2)
             {
                 fs.Read(tt4b, 0, 4);
                 fs.Read(tt4b, 0, 4);
                 fs.Read(tt4b, 0, 4);
-                EndWavelength = (float)BitConverter.ToSingle(tt4b, 0);
+                EndWavelength = BitConverter.ToSingle(tt4b, 0);
             }
             fs.Close();
             return 0;
@@ -1450,7 +1450,7 @@ namespace Spectra_Viewer.Views
             BinaryWriter bw = new BinaryWriter(fs);
 
             bw.Write((char)0);
-            bw.Write((char)'K');
+            bw.Write('K');
             bw.Write((char)0);
             byte[] tt1b1 = new byte[1];
             tt1b1[0] = 0x80;

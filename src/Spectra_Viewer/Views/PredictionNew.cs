@@ -97,25 +97,6 @@ namespace Spectra_Viewer.Views
 
                 else if (mn[i] != mns) return -12;
             }
-            string aa;
-
-            aa = "NIR: " + spc.SpectrumName + " " + spc.MethodName + "\r\n";
-            aa += "EQA:  " + mn[i] + "\r\n";
-            aa += "STD: " + sns + " " + mns + "\r\n";
-            aa += spc.StartWavelength.ToString() + " " + sw[i].ToString() + " " + swp.ToString() + " " + sws.ToString() + "\r\n";
-            aa += spc.EndWavelength.ToString() + " " + ew[i].ToString() + " " + ewp.ToString() + " " + ews.ToString() + "\r\n";
-            aa += spc.WavelengthStep.ToString() + " " + wi[i].ToString() + " " + wip.ToString() + " " + wis.ToString() + "\r\n";
-
-            if (Math.Abs(spc.StartWavelength - sw[i]) > .01)
-            {
-                aa = "NIR: " + spc.SpectrumName + " " + spc.MethodName + "\r\n";
-                aa += "EQA:  " + mn[i] + "\r\n";
-                aa += "STD: " + sns + " " + mns + "\r\n";
-                aa += spc.StartWavelength.ToString() + " " + sw[i].ToString() + " " + swp.ToString() + " " + sws.ToString() + "\r\n";
-                aa += spc.EndWavelength.ToString() + " " + ew[i].ToString() + " " + ewp.ToString() + " " + ews.ToString() + "\r\n";
-                aa += spc.WavelengthStep.ToString() + " " + wi[i].ToString() + " " + wip.ToString() + " " + wis.ToString() + "\r\n";
-            }
-
             // The spectrum must cover the whole equation range, or -2 is returned. A wider
             // spectrum is trimmed instead.
             if (spc.StartWavelength > sw[i]) return -2;
@@ -263,7 +244,6 @@ namespace Spectra_Viewer.Views
                                         shift = 0;
                                         shiftfaktor = Math.Abs(stdshift[j] - j);
                                     }
-                                    string sx = "" + j.ToString() + " " + stdshift[j].ToString() + ", shift " + shift.ToString() + ", shiftfaktor  " + shiftfaktor.ToString();
 
                                     // The first point has no lower neighbour, so tf[0] takes its
                                     // place.
@@ -288,7 +268,6 @@ namespace Spectra_Viewer.Views
                                         shift = 0;
                                         shiftfaktor = Math.Abs(stdshift[j] - j);
                                     }
-                                    string sx = "" + j.ToString() + " " + stdshift[j].ToString() + ", shift " + shift.ToString() + ", shiftfaktor  " + shiftfaktor.ToString();
 
                                     // Near the upper end the outer neighbour is taken from the
                                     // last point, tf[wave − 1].
@@ -304,7 +283,6 @@ namespace Spectra_Viewer.Views
                                 else
                                 {
                                     tf2[j] = tf[j];
-                                    string sx = "" + j.ToString() + " " + stdshift[j].ToString();
 
                                 }
 

@@ -690,8 +690,7 @@ namespace Spectra_Viewer.Views
                     while (j < libconstituents)
                     {
                         fs.Read(bytearray4, 0, 4);
-                        float labValue = BitConverter.ToSingle(bytearray4, 0);
-                        l_lab[i, j] = labValue;
+                        l_lab[i, j] = BitConverter.ToSingle(bytearray4, 0);
                         j++;
                     }
                     // Moving by recordLength rather than relying on the position after the reads

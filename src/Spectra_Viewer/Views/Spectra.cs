@@ -389,8 +389,7 @@ namespace Spectra_Viewer.Views
                             no *= 2; }
                         for (int j = 0; j < PointCount; j++)
                         {
-                            int ttr = tt4[j];
-                            spect[j] = (float)((double)no * ttr / 4.294967296E9);
+                            spect[j] = (float)((double)no * tt4[j] / 4.294967296E9);
                             l_spect[i, j] = spect[j];
                         }
                     }
@@ -432,8 +431,7 @@ namespace Spectra_Viewer.Views
                             no *= 2;}
                         for (int j = 0; j < PointCount; j++)
                         {
-                            int ttr = tt4[j];
-                            spect[j] = (float)((double)no * ttr / 4.294967296E9);
+                            spect[j] = (float)((double)no * tt4[j] / 4.294967296E9);
                             l_spect[i, j] = spect[j];
                         }
                     }
@@ -1219,8 +1217,7 @@ namespace Spectra_Viewer.Views
                     fs.Seek(rep + 0 + 64 + 128 + 128, SeekOrigin.Begin);
                     fs.Seek(rep + 0 + 0 + 448, SeekOrigin.Begin);
                     fs.Read(tt4bl, 0, 8);
-                    double da1 = BitConverter.ToDouble(tt4bl, 0);
-                    l_datetimes[i] = DateTime.FromOADate(da1);
+                    l_datetimes[i] = DateTime.FromOADate(BitConverter.ToDouble(tt4bl, 0));
                     fs.Seek(rep + 466, SeekOrigin.Begin);
                     for (int ii = 0; ii < LabelCount; ii++)
                     {

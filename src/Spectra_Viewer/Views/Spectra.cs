@@ -88,29 +88,29 @@ namespace Spectra_Viewer.Views
             // -1 = Not Found or no SPC file
             if (!File.Exists(filename) ) return -1;
             FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
-            byte[] tt4b = new byte[8];
+            byte[] tt8b = new byte[8];
             byte[] tt1b = new byte[1];
             byte[] tt2b = new byte[2];
-            byte[] tt3b = new byte[4];
+            byte[] tt4b = new byte[4];
             byte[] tt4bl = new byte[8];
             SpectrumName = "";
             //
             fs.Seek (0, SeekOrigin.Begin );
-            fs.Read(tt4b, 0, 1);
-            ftflg = tt4b[0];
+            fs.Read(tt8b, 0, 1);
+            ftflg = tt8b[0];
             if (ftflg == 0x80)
                 type_uneven = true;
             else if (ftflg == 0x94)
                 type_uneven = true;
             fs.Seek(1, SeekOrigin.Begin);
-            fs.Read(tt4b, 0, 1);
-            if (tt4b[0] != 0x4B)
+            fs.Read(tt8b, 0, 1);
+            if (tt8b[0] != 0x4B)
             {
                 fs.Close();
                 return -1;
             }
             fs.Seek(3, SeekOrigin.Begin);
-            fs.Read(tt4b, 0, 1);
+            fs.Read(tt8b, 0, 1);
             fs.Seek(4, SeekOrigin.Begin);
             fs.Read(tt2b, 0, 2);
             PointCount = BitConverter.ToInt16(tt2b, 0);
@@ -130,10 +130,10 @@ namespace Spectra_Viewer.Views
             // Find X type byte 29
             //
             fs.Seek(28, SeekOrigin.Begin);
-            fs.Read(tt4b, 0, 1);
-            xtype = tt4b[0];
-            fs.Read(tt4b, 0, 1);
-            ytype = tt4b[0];
+            fs.Read(tt8b, 0, 1);
+            xtype = tt8b[0];
+            fs.Read(tt8b, 0, 1);
+            ytype = tt8b[0];
             //
             fs.Seek(32, SeekOrigin.Begin);
             byte[] tt4b2 = new byte[4];
@@ -160,8 +160,8 @@ namespace Spectra_Viewer.Views
             }
             fileid = System.Text.Encoding.Default.GetString(ttn).Substring(0, j);
             fs.Seek(248, SeekOrigin.Begin);
-            fs.Read(tt3b, 0, 4);
-            long logo = BitConverter.ToInt32(tt3b, 0);
+            fs.Read(tt4b, 0, 4);
+            long logo = BitConverter.ToInt32(tt4b, 0);
             dates[0] = tt4b2[1] / 8;
             dates[1] = tt4b2[2] % 16;
             dates[2] = tt4b2[2] / 16 + tt4b2[3] * 16;
@@ -178,8 +178,8 @@ namespace Spectra_Viewer.Views
                 fs.Seek(512, SeekOrigin.Begin);
                 for (int i = 0; i < PointCount; i++)
                 {
-                    fs.Read(tt3b, 0, 4);
-                    xdata[i] = BitConverter.ToSingle(tt3b, 0);
+                    fs.Read(tt4b, 0, 4);
+                    xdata[i] = BitConverter.ToSingle(tt4b, 0);
                 }
 
             }
@@ -275,8 +275,8 @@ namespace Spectra_Viewer.Views
             FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
             byte[] tt1b = new byte[1];
             byte[] tt2b = new byte[2];
-            byte[] tt3b = new byte[4];
-            byte[] tt4b = new byte[8];
+            byte[] tt4b = new byte[4];
+            byte[] tt8b = new byte[8];
             //
             fs.Seek (0, SeekOrigin.Begin);
             fs.Read(tt1b, 0, 1);
@@ -306,10 +306,10 @@ namespace Spectra_Viewer.Views
             //
             fs.Seek(8, SeekOrigin.Begin);
 
-            fs.Read(tt4b, 0, 8);
-            StartWavelength = (float)BitConverter.ToDouble(tt4b, 0);
-            fs.Read(tt4b, 0, 8);
-            EndWavelength = (float)BitConverter.ToDouble(tt4b, 0);
+            fs.Read(tt8b, 0, 8);
+            StartWavelength = (float)BitConverter.ToDouble(tt8b, 0);
+            fs.Read(tt8b, 0, 8);
+            EndWavelength = (float)BitConverter.ToDouble(tt8b, 0);
             //
             fs.Read(tt2b, 0, 2);
             SampleCount = BitConverter.ToInt16(tt2b, 0);
@@ -348,8 +348,8 @@ namespace Spectra_Viewer.Views
                 fs.Seek(512, SeekOrigin.Begin);
                 for (int i = 0; i < PointCount; i++)
                 {
-                    fs.Read(tt3b, 0, 4);
-                    xdata[i] = BitConverter.ToSingle(tt3b, 0);
+                    fs.Read(tt4b, 0, 4);
+                    xdata[i] = BitConverter.ToSingle(tt4b, 0);
                 }
             }
             spect = new float[PointCount];
@@ -370,9 +370,9 @@ namespace Spectra_Viewer.Views
                     {
                         for (int j = 0; j < PointCount; j++)
                         {
-                            fs.Read(tt3b, 0, 4);
+                            fs.Read(tt4b, 0, 4);
 
-                            spect[j] = BitConverter.ToSingle(tt3b, 0);
+                            spect[j] = BitConverter.ToSingle(tt4b, 0);
                             l_spect[i, j] = spect[j];
                         }
                     }
@@ -381,8 +381,8 @@ namespace Spectra_Viewer.Views
                         int[] tt4 = new int[PointCount];
                         for (int j = 0; j < PointCount; j++)
                         {
-                            fs.Read(tt3b, 0, 4);
-                            tt4[j] = BitConverter.ToInt32(tt3b, 0);
+                            fs.Read(tt4b, 0, 4);
+                            tt4[j] = BitConverter.ToInt32(tt4b, 0);
                         }
                         int no = 1;
                         for (int j = 0; j < fexp; j++) {
@@ -406,15 +406,15 @@ namespace Spectra_Viewer.Views
                     if (SampleCount != 1 || tt1b[0] != 0)
                         fexp = tt1b[0];
                     fs.Seek(2, SeekOrigin.Current);
-                    fs.Read(tt3b, 0, 4);
+                    fs.Read(tt4b, 0, 4);
                     fs.Seek(24, SeekOrigin.Current);
                     if (fexp == 0x80)
                     {
                         for (int j = 0; j < PointCount; j++)
                         {
-                            fs.Read(tt3b, 0, 4);
+                            fs.Read(tt4b, 0, 4);
 
-                            spect[j] = BitConverter.ToSingle(tt3b, 0);
+                            spect[j] = BitConverter.ToSingle(tt4b, 0);
                             l_spect[i, j] = spect[j];
                         }
                     }
@@ -423,8 +423,8 @@ namespace Spectra_Viewer.Views
                         int[] tt4 = new int[PointCount];
                         for (int j = 0; j < PointCount; j++)
                         {
-                            fs.Read(tt3b, 0, 4);
-                            tt4[j] = BitConverter.ToInt32(tt3b, 0);
+                            fs.Read(tt4b, 0, 4);
+                            tt4[j] = BitConverter.ToInt32(tt4b, 0);
                         }
                         int no = 1;
                         for (int j = 0; j < fexp; j++) {
@@ -732,7 +732,7 @@ namespace Spectra_Viewer.Views
             if (!File.Exists(filename) ) 
                 return -1;
             FileStream fs = new FileStream(filename, FileMode.Open, FileAccess.Read);
-            byte[] tt1b = new byte[8];
+            byte[] tt8b = new byte[8];
             byte[] tt2b = new byte[2];
             byte[] tt4b = new byte[4];
             byte[] tt1b8 = new byte[8];
@@ -855,8 +855,8 @@ namespace Spectra_Viewer.Views
                     {
                         jx2 = (int)fs.Position;
                         fs.Seek(jx2 + 4, SeekOrigin.Begin);
-                        fs.Read(tt1b, 0, 8);
-                        SpectrumName = System.Text.Encoding.Default.GetString(tt1b);
+                        fs.Read(tt8b, 0, 8);
+                        SpectrumName = System.Text.Encoding.Default.GetString(tt8b);
                     }
                     fs.Seek(jx1 + 1, SeekOrigin.Begin);
                     jx1 = (int)fs.Position;

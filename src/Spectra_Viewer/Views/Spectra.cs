@@ -140,15 +140,15 @@ namespace Spectra_Viewer.Views
             fs.Read(tt4b2, 0, 4);
 
             fs.Seek(45, SeekOrigin.Begin);
-            byte[] tt4b9 = new byte[9];
-            fs.Read(tt4b9, 0, 9);
+            byte[] tt9b = new byte[9];
+            fs.Read(tt9b, 0, 9);
             for (int k = 0; k < 9; k++)
             {
                 j = k;
-                if (tt4b9[k] == 0)
+                if (tt9b[k] == 0)
                     break;
             }
-            string exp = System.Text.Encoding.Default.GetString(tt4b9).Substring(0, j);
+            string exp = System.Text.Encoding.Default.GetString(tt9b).Substring(0, j);
             fs.Seek(88, SeekOrigin.Begin);
             byte[] ttn = new byte[130];
             fs.Read(ttn, 0, 130);
@@ -457,8 +457,8 @@ namespace Spectra_Viewer.Views
             byte[] tt1b = new byte[1];
             byte[] tt2b = new byte[2];
             byte[] tt4b = new byte[4];
-            byte[] tt4b3 = new byte[12]; 
-            byte[] tt4b4 = new byte[16];
+            byte[] tt12b = new byte[12]; 
+            byte[] tt16b = new byte[16];
             byte[] ttm = new byte[50];
             // Error return values:
             // -1 = Not Found 
@@ -564,8 +564,8 @@ namespace Spectra_Viewer.Views
 
             for (i = 0; i < LabelCount; i++)
             {
-                fs.Read(tt4b4, 0, 16);
-                const_name[i] = System.Text.Encoding.Default.GetString(tt4b4);
+                fs.Read(tt16b, 0, 16);
+                const_name[i] = System.Text.Encoding.Default.GetString(tt16b);
                 if (const_name[i].IndexOf('\0') > -1) const_name[i] = const_name[i].Substring(0, const_name[i].IndexOf('\0'));
 
             }
@@ -582,8 +582,8 @@ namespace Spectra_Viewer.Views
                 // read sample name
                 cp =(int) fs.Position;
 
-                fs.Read(tt4b3, 0, 12);
-                l_samplename[i] = System.Text.Encoding.Default.GetString(tt4b3);
+                fs.Read(tt12b, 0, 12);
+                l_samplename[i] = System.Text.Encoding.Default.GetString(tt12b);
                 if (l_samplename[i].IndexOf('\0') > -1) l_samplename[i] = l_samplename[i].Substring(0, l_samplename[i].IndexOf('\0'));
                 //  read delete/present flag
                 fs.Seek(cp + 15, SeekOrigin.Begin);
@@ -640,7 +640,7 @@ namespace Spectra_Viewer.Views
             byte[] tt2b = new byte[2];
             byte[] tt4b = new byte[4];
             byte[] tt4bl = new byte[8];
-            byte[] tt4b70 = new byte[70];
+            byte[] tt70b = new byte[70];
 
 
             // Error return values:
@@ -675,8 +675,8 @@ namespace Spectra_Viewer.Views
             fs.Seek(12, SeekOrigin.Begin);
             fs.Read(tt2b, 0, 2);
             fs.Seek(18, SeekOrigin.Begin);
-            fs.Read(tt4b70, 0, 70);
-            fileid = System.Text.Encoding.Default.GetString(tt4b70);
+            fs.Read(tt70b, 0, 70);
+            fileid = System.Text.Encoding.Default.GetString(tt70b);
             if (fileid.IndexOf('\0') > -1) fileid = fileid.Substring(0, fileid.IndexOf('\0'));
             //
             fs.Seek(89, SeekOrigin.Begin);
@@ -1261,7 +1261,7 @@ namespace Spectra_Viewer.Views
             fs.Seek(0, SeekOrigin.Begin);
             byte[] tt2b = new byte[2];
             byte[] tt4b = new byte[4];
-            byte[] tt4b16 = new byte[16];
+            byte[] tt16b = new byte[16];
             //
             fs.Read(tt2b, 0, 0);
             fs.Seek(0, SeekOrigin.Begin);
@@ -1316,7 +1316,7 @@ namespace Spectra_Viewer.Views
                 fs.Seek(0x2b2, SeekOrigin.Begin);
             }
 
-            fs.Read(tt4b16, 0, 16); SpectrumName = (unicode == 1 ? System.Text.Encoding.Default : System.Text.Encoding.Unicode).GetString(tt4b16);
+            fs.Read(tt16b, 0, 16); SpectrumName = (unicode == 1 ? System.Text.Encoding.Default : System.Text.Encoding.Unicode).GetString(tt16b);
 
             // Total number of spectral points
             //
